@@ -30,16 +30,13 @@ public class OrbitUpdateTests {
         return path;
     }
 
-    static void Xdotool(string args){
-        using(var p = Process.Start(new ProcessStartInfo("xdotool", args){UseShellExecute = false})) Assert.True(p.WaitForExit(60000), "xdotool " + args);
-    }
-
     int Run(string request, string key, bool box){
         var start = new ProcessStartInfo(Path.Combine(bin, "OrbitUpdate.exe"), "\"" + request + "\""){UseShellExecute = false};
         start.EnvironmentVariables["XDG_DATA_HOME"] = data;
         start.EnvironmentVariables["ORBIT_INSTALL_KEY"] = key;
         using(var p = Process.Start(start)){
-            if(box){ Xdotool("search --sync --name \"Orbit update\""); Xdotool("key Return"); }
+            // The box is pressed once it is mapped; a key sent before that is lost.
+            if(box) using(var x = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name \"Orbit update\" windowfocus --sync key Return"){UseShellExecute = false})) Assert.True(x.WaitForExit(60000));
             Assert.True(p.WaitForExit(150000));
             return p.ExitCode;
         }
