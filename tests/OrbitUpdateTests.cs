@@ -10,7 +10,9 @@ using Xunit;
 // LocalApplicationData. xunit runs the tests of one class one at a time, so only one error box is up.
 public class OrbitUpdateTests {
     static string bin = AppDomain.CurrentDomain.BaseDirectory, stub = Path.Combine(bin, "OrbitStub.exe");
+    const string key = "2.4.1-0123456789ab";
     string data, cache, sha256;
+    string Versions => Path.Combine(data, "Programs", "Solrolor Orbit", "versions");
 
     void NewCache(){
         data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -48,7 +50,6 @@ public class OrbitUpdateTests {
 
     [Fact]
     public void RequestCheckRefusesBadRequests(){
-        const string key = "2.4.1-0123456789ab";
         NewCache();
         var cases = new List<string>{Request(Path.Combine(data, "request.json"), ExitedPid(), key)};
         string target = Request(Path.Combine(data, "target.json"), ExitedPid(), key), link = Path.Combine(cache, "link.json");
@@ -65,11 +66,10 @@ public class OrbitUpdateTests {
 
     [Fact]
     public void UpdateInstallsAndOpensTheNewVersion(){
-        const string key = "2.4.1-0123456789ab";
         NewCache();
         Assert.Equal(0, Run(Request(Path.Combine(cache, "request.json"), ExitedPid(), key), key, false));
         Assert.Equal("2.4.1", File.ReadAllText(Path.Combine(cache, "helper-ready")));
-        Assert.Equal("/S /ORBITUPDATE /LEGACYPROFILE", File.ReadAllText(Path.Combine(data, "Programs", "Solrolor Orbit", "versions", key, "install.log")));
+        Assert.Equal("/S /ORBITUPDATE /LEGACYPROFILE", File.ReadAllText(Path.Combine(Versions, key, "install.log")));
         Assert.Contains("\"2.4.1\"", File.ReadAllText(Path.Combine(cache, "launch-ready.json")));
         var last = LastInstall();
         Assert.Equal(true, last["success"]);
@@ -78,7 +78,6 @@ public class OrbitUpdateTests {
 
     [Fact]
     public void FailedUpdatesAreRecordedAndShown(){
-        const string key = "2.4.1-0123456789ab";
         var cases = new[]{
             new{pid = Process.GetCurrentProcess().Id, stub = key, blocked = false, error = "The running application changed. Open Orbit and retry."},
             new{pid = ExitedPid(), stub = key, blocked = true, error = "Installation did not finish. Your existing app and workspace were retained."},
@@ -87,8 +86,8 @@ public class OrbitUpdateTests {
         foreach(var c in cases){
             NewCache();
             if(c.blocked){
-                Directory.CreateDirectory(Path.Combine(data, "Programs", "Solrolor Orbit", "versions"));
-                File.WriteAllText(Path.Combine(data, "Programs", "Solrolor Orbit", "versions", key), "");
+                Directory.CreateDirectory(Versions);
+                File.WriteAllText(Path.Combine(Versions, key), "");
             }
             Assert.Equal(0, Run(Request(Path.Combine(cache, "request.json"), c.pid, key), c.stub, true));
             var last = LastInstall();
