@@ -44,10 +44,11 @@ class OrbitUpdate {
         // Invoke and BeginInvoke.
         form.Shown+=delegate{Task.Run(()=>{try{
             File.WriteAllText(Path.Combine(cache,"helper-ready"),job.version);
-            // An ArgumentException from GetProcessById means the app has already exited, so the
-            // wait is skipped. The path check refuses to wait on a different program that reused
-            // the pid.
-            try{var old=Process.GetProcessById(job.pid);if(Full(old.MainModule.FileName)!=Full(job.previousExe))throw new Exception("The running application changed. Open Orbit and retry.");if(!old.WaitForExit(45000))throw new Exception("Orbit is still open. Close it and try the update again.");}catch(ArgumentException){}
+            // An ArgumentException from GetProcessById, or an InvalidOperationException from
+            // MainModule when the app exits right after the lookup, means the app has already
+            // exited, so the wait is skipped. The path check refuses to wait on a different
+            // program that reused the pid.
+            try{var old=Process.GetProcessById(job.pid);if(Full(old.MainModule.FileName)!=Full(job.previousExe))throw new Exception("The running application changed. Open Orbit and retry.");if(!old.WaitForExit(45000))throw new Exception("Orbit is still open. Close it and try the update again.");}catch(ArgumentException){}catch(InvalidOperationException){}
             // The installer is hashed again because the file may have been replaced while the old
             // app was closing.
             NoLinks(job.installer);if(Hash(job.installer)!=job.sha256)throw new Exception("The update file changed before installation.");
