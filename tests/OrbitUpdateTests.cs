@@ -32,10 +32,10 @@ public class OrbitUpdateTests {
         return path;
     }
 
-    int Run(string request, string key, bool box){
+    int Run(string request, string stubKey, bool box){
         var start = new ProcessStartInfo(Path.Combine(bin, "OrbitUpdate.exe"), "\"" + request + "\""){UseShellExecute = false};
         start.EnvironmentVariables["XDG_DATA_HOME"] = data;
-        start.EnvironmentVariables["ORBIT_INSTALL_KEY"] = key;
+        start.EnvironmentVariables["ORBIT_INSTALL_KEY"] = stubKey;
         using(var p = Process.Start(start)){
             // The box is pressed once it is mapped; a key sent before that is lost.
             if(box) using(var x = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name \"Orbit update\" windowfocus --sync key Return"){UseShellExecute = false})) Assert.True(x.WaitForExit(60000));
@@ -79,9 +79,9 @@ public class OrbitUpdateTests {
     [Fact]
     public void FailedUpdatesAreRecordedAndShown(){
         var cases = new[]{
-            new{pid = Process.GetCurrentProcess().Id, stub = key, blocked = false, error = "The running application changed. Open Orbit and retry."},
-            new{pid = ExitedPid(), stub = key, blocked = true, error = "Installation did not finish. Your existing app and workspace were retained."},
-            new{pid = ExitedPid(), stub = "2.4.1-ba9876543210", blocked = false, error = "The updated app could not be found. Your existing version is still available."},
+            new{pid = Process.GetCurrentProcess().Id, stubKey = key, blocked = false, error = "The running application changed. Open Orbit and retry."},
+            new{pid = ExitedPid(), stubKey = key, blocked = true, error = "Installation did not finish. Your existing app and workspace were retained."},
+            new{pid = ExitedPid(), stubKey = "2.4.1-ba9876543210", blocked = false, error = "The updated app could not be found. Your existing version is still available."},
         };
         foreach(var c in cases){
             NewCache();
@@ -89,7 +89,7 @@ public class OrbitUpdateTests {
                 Directory.CreateDirectory(Versions);
                 File.WriteAllText(Path.Combine(Versions, key), "");
             }
-            Assert.Equal(0, Run(Request(Path.Combine(cache, "request.json"), c.pid, key), c.stub, true));
+            Assert.Equal(0, Run(Request(Path.Combine(cache, "request.json"), c.pid, key), c.stubKey, true));
             var last = LastInstall();
             Assert.Equal(false, last["success"]);
             Assert.Equal(c.error, last["error"]);
